@@ -1,0 +1,83 @@
+using TELTATRO.FilesContext.Core.Files;
+using TELTATRO.FilesContext.Core.Stores;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+
+namespace TELTATRO.FilesContext.Blick.Components;
+
+/// <summary>
+/// A File's Thumbnail — its Kind glyph, or the image or animation itself when the store
+/// serves a URL for it.
+/// </summary>
+public class FileThumb: ComponentBase
+{
+    [Inject] private IFileQueries Queries { get; set; } = null!;
+
+    [Parameter, EditorRequired] public FileEntry Entry { get; set; } = null!;
+
+    private string KindClass => Entry.Kind.ToString().ToLowerInvariant();
+
+    private string? _url;
+    /// <summary>
+    /// The URL is keyed by path and change date, so a re-render with the same file does not ask the
+    /// store again. A changed file gets a new URL.
+    /// </summary>
+    private (string Path, DateTimeOffset DateModified)? _urlFor;
+
+    protected override void OnParametersSet()
+    {
+        var urlFor = (Entry.RelativePath, Entry.DateModified);
+        // On the first run _urlFor is null, which never equals a value, so the URL is always
+        // looked up once.
+        if (_urlFor is var current && current == urlFor) return;
+        _urlFor = urlFor;
+        _url = Entry.Kind is FileKind.Image or FileKind.Gif
+            ? Queries.URLFor(Entry.RelativePath)
+            : null;
+    }
+
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    {
+        __builder.OpenElement(0, "div");
+        __builder.AddAttribute(1, "class", "b3files-thumb");
+        if (_url is not null && Entry.Kind == FileKind.Image)
+        {
+            __builder.OpenElement(2, "img");
+            __builder.AddAttribute(3, "src", _url);
+            __builder.AddAttribute(4, "loading", "lazy");
+            __builder.AddAttribute(5, "decoding", "async");
+            // The alt text is empty because the tile's name already labels the file.
+            __builder.AddAttribute(6, "alt");
+            __builder.AddAttribute(7, "draggable", "false");
+            // On a failed load, the thumb gets the is-failed class. The "Image" span below is
+            // always rendered, and styles can use that class to show it instead.
+            __builder.AddAttribute(8, "onerror", "this.parentElement.classList.add('is-failed')");
+            __builder.CloseElement();
+            __builder.AddMarkupContent(9, "\n        ");
+            __builder.AddMarkupContent(10, "<span class=\"b3files-thumb-icon b3files-thumb-failed\" aria-hidden=\"true\">Image</span>");
+        }
+        else if (_url is not null && Entry.Kind == FileKind.Gif)
+        {
+            // A Gif plays as a muted, silent video. It is hidden from assistive tech and kept out
+            // of the Tab order because it is decoration.
+            __builder.OpenElement(11, "video");
+            __builder.AddAttribute(12, "src", _url);
+            __builder.AddAttribute(13, "muted");
+            __builder.AddAttribute(14, "preload", "metadata");
+            __builder.AddAttribute(15, "playsinline");
+            __builder.AddAttribute(16, "tabindex", "-1");
+            __builder.AddAttribute(17, "aria-hidden", "true");
+            __builder.AddAttribute(18, "draggable", "false");
+            __builder.CloseElement();
+        }
+        else
+        {
+            __builder.OpenElement(19, "span");
+            __builder.AddAttribute(20, "class", "b3files-thumb-icon is-" + KindClass);
+            __builder.AddAttribute(21, "aria-hidden", "true");
+            __builder.AddContent(22, FileKindText.Of(Entry.Kind));
+            __builder.CloseElement();
+        }
+        __builder.CloseElement();
+    }
+}
