@@ -161,6 +161,7 @@ public class FilePicker : ComponentBase
         builder.AddComponentParameter(16, "View", View);
         builder.AddComponentParameter(17, "SelectedEntriesChanged", EventCallback.Factory.Create<IReadOnlyList<FileEntry>>(this, SelectionChanged));
         builder.AddComponentParameter(18, "EmptyText", "Pick another folder on the left, or close this and add files first.");
+        builder.AddComponentParameter(19, "ShowFileCounts", true);
         builder.CloseComponent();
         builder.CloseElement();
     }

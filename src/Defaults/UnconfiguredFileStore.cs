@@ -7,7 +7,7 @@ namespace TELTATRO.FilesContext.Blick.Defaults;
 public sealed class UnconfiguredFileStore : IFileQueries, IFileCommands {
     public const string NotConfiguredMessage = "No file store is configured.";
 
-    public FileStoreState State => FileStoreState.Unconfigured;
+    public FileStoreState State => FileStoreState.NotConfigured;
 
     /// <summary>
     /// Reads return empty results so views show an empty store instead of failing. Anything that
