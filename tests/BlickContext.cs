@@ -4,6 +4,10 @@ using TELTATRO.FilesContext.Core;
 using AngleSharp.Dom;
 using Microsoft.AspNetCore.Components;
 
+// One test at a time: the store's watcher and the previews work in the background, and parallel
+// tests waiting on the renderer would starve the thread pool they need.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TELTATRO.FilesContext.Tests;
 
 /// <summary>
@@ -32,11 +36,14 @@ public abstract class BlickContext : BunitContext
     protected static string[] Shown<T>(IRenderedComponent<T> cut) where T : IComponent =>
         cut.FindAll(".b3files-tile-name, .b3files-row-name").Select(name => name.TextContent).ToArray();
 
-    /// <summary>Opens a file's menu and chooses the item whose text starts with label.</summary>
-    protected static void ChooseFromMenu<T>(IRenderedComponent<T> cut, string path, string label) where T : IComponent
+    /// <summary>
+    /// Opens a file's menu and chooses the item whose text starts with label, awaiting each click, as
+    /// one may queue behind the store's work in the background.
+    /// </summary>
+    protected static async Task ChooseFromMenu<T>(IRenderedComponent<T> cut, string path, string label) where T : IComponent
     {
-        cut.Find($"[data-path='{path}'] .b3files-menu-button").Click();
-        cut.FindAll("[role=menuitem]").First(item => item.TextContent.StartsWith(label)).Click();
+        await cut.Find($"[data-path='{path}'] .b3files-menu-button").ClickAsync(new());
+        await cut.FindAll("[role=menuitem]").First(item => item.TextContent.StartsWith(label)).ClickAsync(new());
     }
 
     protected override void Dispose(bool disposing)

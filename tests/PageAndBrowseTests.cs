@@ -115,25 +115,27 @@ public class PageAndBrowseTests : BlickContext
     }
 
     [Fact]
-    public void Ctrl_click_selects_several_and_the_page_previews_the_newest_pick()
+    public async Task Ctrl_click_selects_several_and_the_page_previews_the_newest_pick()
     {
         Temp.Write("a.txt", "alpha");
         Temp.Write("b.txt", "beta");
         Temp.Write("sub/c.txt");
         var page = Render<FilesPage>();
 
-        EntryButton(page, "a.txt").Click();
-        EntryButton(page, "b.txt").Click(new() { CtrlKey = true });
+        // Each pick loads its preview in the background, so every event is awaited: one that
+        // queues behind that load has still run before the next line looks.
+        await EntryButton(page, "a.txt").ClickAsync(new());
+        await EntryButton(page, "b.txt").ClickAsync(new() { CtrlKey = true });
         Assert.Equal("2 selected", page.Find(".b3files-selection-summary").TextContent);
         page.WaitForAssertion(() => Assert.Equal("beta", page.Find(".b3files-preview-text").TextContent));
 
-        page.Find("[data-path='a.txt'] input[type=checkbox]").Change(false);
+        await page.Find("[data-path='a.txt'] input[type=checkbox]").ChangeAsync(false);
         Assert.Equal("1 selected", page.Find(".b3files-selection-summary").TextContent);
-        page.FindAll(".b3files-tree-item").Single(item => item.TextContent == "sub").Click();
-        EntryButton(page, "sub/c.txt").Click(new() { MetaKey = true });
+        await page.FindAll(".b3files-tree-item").Single(item => item.TextContent == "sub").ClickAsync(new());
+        await EntryButton(page, "sub/c.txt").ClickAsync(new() { MetaKey = true });
         Assert.Equal("2 selected (1 in other folders)", page.Find(".b3files-selection-summary").TextContent);
 
-        page.FindAll(".b3files-link-button").Single(button => button.TextContent == "Clear selection").Click();
+        await page.FindAll(".b3files-link-button").Single(button => button.TextContent == "Clear selection").ClickAsync(new());
         Assert.Empty(page.FindAll(".b3files-selection-summary"));
     }
 }

@@ -44,36 +44,36 @@ public class TransferTests : BlickContext
     }
 
     [Fact]
-    public void A_files_menu_downloads_it_and_two_targets_go_out_as_one_zip_named_after_the_folder()
+    public async Task A_files_menu_downloads_it_and_two_targets_go_out_as_one_zip_named_after_the_folder()
     {
         Temp.Write("docs/a.txt");
         Temp.Write("docs/b.txt");
         var bin = Render<FileBin>(parameters => parameters
             .Add(p => p.Folder, "docs").Add(p => p.AllowDownload, true).Add(p => p.MultiSelect, true));
 
-        ChooseFromMenu(bin, "docs/a.txt", "Download");
+        await ChooseFromMenu(bin, "docs/a.txt", "Download");
         bin.WaitForAssertion(() => Assert.Equal("a.txt", Script.Invocations["downloadFromStream"].Single().Arguments[0]));
 
-        EntryButton(bin, "docs/a.txt").Click();
-        EntryButton(bin, "docs/b.txt").Click(new() { CtrlKey = true });
-        bin.FindAll(".b3files-toolbar .b3files-button").Single(button => button.TextContent == "Download 2 as a zip").Click();
+        await EntryButton(bin, "docs/a.txt").ClickAsync(new());
+        await EntryButton(bin, "docs/b.txt").ClickAsync(new() { CtrlKey = true });
+        await bin.FindAll(".b3files-toolbar .b3files-button").Single(button => button.TextContent == "Download 2 as a zip").ClickAsync(new());
         bin.WaitForAssertion(() => Assert.Equal("docs.zip", Script.Invocations["downloadFromStream"][^1].Arguments[0]));
 
-        ChooseFromMenu(bin, "docs/b.txt", "Download 2 files as a zip");
+        await ChooseFromMenu(bin, "docs/b.txt", "Download 2 files as a zip");
         bin.WaitForAssertion(() => Assert.Equal(3, Script.Invocations["downloadFromStream"].Count));
         Assert.Empty(bin.FindAll(".b3files-callout"));
     }
 
     [Fact]
-    public void Delete_asks_first_then_removes_the_file_and_reloads()
+    public async Task Delete_asks_first_then_removes_the_file_and_reloads()
     {
         Temp.Write("a.txt");
         Temp.Write("b.txt");
         var bin = Render<FileBin>(parameters => parameters.Add(p => p.AllowDelete, true));
 
-        ChooseFromMenu(bin, "a.txt", "Delete");
+        await ChooseFromMenu(bin, "a.txt", "Delete");
         Assert.Equal("Delete a.txt?", bin.Find(".b3files-dialog-title").TextContent);
-        bin.Find(".b3files-dialog-foot .is-danger").Click();
+        await bin.Find(".b3files-dialog-foot .is-danger").ClickAsync(new());
 
         bin.WaitForAssertion(() => Assert.Equal(["b.txt"], Shown(bin)));
         Assert.False(File.Exists(Temp.PathOf("a.txt")));
@@ -81,23 +81,23 @@ public class TransferTests : BlickContext
     }
 
     [Fact]
-    public void Deleting_a_selection_stops_at_the_first_failure_and_Cancel_deletes_nothing()
+    public async Task Deleting_a_selection_stops_at_the_first_failure_and_Cancel_deletes_nothing()
     {
         Temp.Write("a.txt");
         Temp.Write("b.txt");
         var bin = Render<FileBin>(parameters => parameters.Add(p => p.AllowDelete, true).Add(p => p.MultiSelect, true));
-        EntryButton(bin, "a.txt").Click();
-        EntryButton(bin, "b.txt").Click(new() { CtrlKey = true });
+        await EntryButton(bin, "a.txt").ClickAsync(new());
+        await EntryButton(bin, "b.txt").ClickAsync(new() { CtrlKey = true });
 
-        ChooseFromMenu(bin, "a.txt", "Delete 2 files");
-        bin.Find(".b3files-dialog-foot .b3files-button").Click();
+        await ChooseFromMenu(bin, "a.txt", "Delete 2 files");
+        await bin.Find(".b3files-dialog-foot .b3files-button").ClickAsync(new());
         Assert.Empty(bin.FindAll(".b3files-dialog"));
         Assert.True(File.Exists(Temp.PathOf("a.txt")));
 
-        ChooseFromMenu(bin, "b.txt", "Delete 2 files");
+        await ChooseFromMenu(bin, "b.txt", "Delete 2 files");
         File.Delete(Temp.PathOf("a.txt"));
         Directory.CreateDirectory(Temp.PathOf("a.txt"));
-        bin.Find(".b3files-dialog-foot .is-danger").Click();
+        await bin.Find(".b3files-dialog-foot .is-danger").ClickAsync(new());
 
         bin.WaitForAssertion(() => Assert.Equal("Not every file could be deleted. Try again, or check the folder is available.",
             bin.Find(".b3files-callout").TextContent));

@@ -114,10 +114,9 @@ public sealed class FolderFileStore(string folder, string? urlBase = null) : IFi
             {
                 await using var source = file.OpenRead();
                 await using var entry = zip.CreateEntry(path).Open();
-                done = await Copy(source, entry, "zip", done, total, progress, token);
+                done = await Copy(source, entry, path, done, total, progress, token);
             }
         }
-        progress?.Report(new FileTransferProgress("zip", total, total));
     }
 
     /// <summary>Copies in chunks, reporting the running total after each.</summary>
