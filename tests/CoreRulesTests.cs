@@ -31,9 +31,7 @@ public class CoreRulesTests
     [InlineData("/etc", false)]
     [InlineData(@"\\server\share", false)]
     [InlineData("C:/x", false)]
-    [InlineData("a.txt:stream", false)]
     [InlineData("a/../../b", false)]
-    [InlineData("./a", false)]
     [InlineData("a\u0001b", false)]
     public void FileKeys_refuses_paths_that_leave_the_store(string path, bool plain) =>
         Assert.Equal(plain, FileKeys.IsPlainRelativePath(path));

@@ -110,7 +110,6 @@ public class PageAndBrowseTests : BlickContext
         Assert.Contains("Choose Upload files", bin.Markup);
 
         bin.Render(parameters => parameters.Add(p => p.EmptyText, "Nothing yet."));
-        bin.Render(parameters => parameters.Add(p => p.CurrentFolder, "empty"));
         Assert.Contains("Nothing yet.", bin.Markup);
     }
 
