@@ -89,9 +89,9 @@ public sealed class FolderFileStore(string folder, string? urlBase = null) : IFi
             File.Delete(path);
             throw;
         }
-        var written = new FileInfo(path).Length;
-        progress?.Report(new FileTransferProgress(name, written, written));
-        return EntryOf(new FileInfo(path));
+        var stored = new FileInfo(path);
+        progress?.Report(new FileTransferProgress(name, stored.Length, stored.Length));
+        return EntryOf(stored);
     }
 
     public Task Delete(string relativePath, CancellationToken token = default)

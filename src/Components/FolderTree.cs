@@ -83,20 +83,21 @@ public class FolderTree : ComponentBase
         builder.AddAttribute(1, "class", "b3files-tree");
         builder.AddAttribute(2, "aria-label", "Folders");
         builder.OpenElement(3, "ul");
-        RenderFolder(builder, root, RootLabel ?? (root.Length == 0 ? "All files" : RelativePath.Name(root)));
+        RenderFolder(builder, root, RootLabel ?? (root.Length == 0 ? "All files" : RelativePath.Name(root)),
+            RelativePath.Normalize(Selected));
         builder.CloseElement();
         builder.CloseElement();
     }
 
     /// <summary>One folder, and below it its subfolders when it lies on the open path.</summary>
-    private void RenderFolder(RenderTreeBuilder builder, string path, string label)
+    private void RenderFolder(RenderTreeBuilder builder, string path, string label, string selected)
     {
         builder.OpenElement(10, "li");
         builder.SetKey(path);
         builder.OpenElement(11, "button");
         builder.AddAttribute(12, "type", "button");
         builder.AddAttribute(13, "class", "b3files-tree-item");
-        builder.AddAttribute(14, "aria-current", path.Equals(RelativePath.Normalize(Selected), StringComparison.OrdinalIgnoreCase) ? "true" : null);
+        builder.AddAttribute(14, "aria-current", path.Equals(selected, StringComparison.OrdinalIgnoreCase) ? "true" : null);
         builder.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectedChanged.InvokeAsync(path)));
         builder.OpenElement(16, "span");
         builder.AddAttribute(17, "class", "b3files-tree-name");
@@ -114,7 +115,7 @@ public class FolderTree : ComponentBase
         {
             builder.OpenElement(22, "ul");
             foreach (var name in subFolders)
-                RenderFolder(builder, path.Length == 0 ? name : path + "/" + name, name);
+                RenderFolder(builder, path.Length == 0 ? name : path + "/" + name, name, selected);
             builder.CloseElement();
         }
         builder.CloseElement();
