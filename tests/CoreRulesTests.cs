@@ -43,7 +43,7 @@ public class CoreRulesTests
         Assert.Equal("1.5 KB", FileSizeText.Of(1536));
         Assert.Equal("256 KB", FileSizeText.Of(256 * 1024));
         Assert.Equal("1 GB", FileSizeText.Of(1L << 30));
-        Assert.Equal(FileKind.Gif, FileKindByExtension.Of("a/b.GIF"));
+        Assert.Equal(FileKind.Image, FileKindByExtension.Of("a/b.GIF"));
         Assert.Equal(FileKind.Document, FileKindByExtension.Of("notes.txt"));
         Assert.Equal(FileKind.Other, FileKindByExtension.Of("archive"));
         Assert.Equal("image/jpeg", FileContentType.Of("x.JPG"));

@@ -1,7 +1,7 @@
 namespace TELTATRO.FilesContext.Core.Files;
 
 /// <summary>
-/// What a file is, by its extension. Gif stands apart from Image because it animates.
+/// What a file is, by its extension.
 /// </summary>
 public enum FileKind
 {
@@ -21,7 +21,7 @@ public static class FileKindByExtension
     {
         [".jpg"] = FileKind.Image, [".jpeg"] = FileKind.Image, [".png"] = FileKind.Image, [".webp"] = FileKind.Image,
         [".bmp"] = FileKind.Image, [".svg"] = FileKind.Image, [".tif"] = FileKind.Image, [".tiff"] = FileKind.Image,
-        [".gif"] = FileKind.Gif,
+        [".gif"] = FileKind.Image,
         [".mp4"] = FileKind.Video, [".webm"] = FileKind.Video, [".mov"] = FileKind.Video, [".mkv"] = FileKind.Video,
         [".avi"] = FileKind.Video, [".m4v"] = FileKind.Video,
         [".mp3"] = FileKind.Audio, [".wav"] = FileKind.Audio, [".ogg"] = FileKind.Audio, [".flac"] = FileKind.Audio,
