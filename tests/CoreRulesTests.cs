@@ -131,18 +131,26 @@ public class CoreRulesTests
     }
 
     [Fact]
-    public async Task FolderChangeSource_tells_the_folder_in_which_a_file_was_created()
+    public async Task FolderChangeSource_tells_the_folder_of_a_new_file_once_its_writing_ends()
     {
         using var temp = new TempStore();
         Directory.CreateDirectory(temp.PathOf("sub"));
         using var source = new FolderChangeSource(temp.Root);
-        var changed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        source.Changed += folder => changed.TrySetResult(folder);
+        var path = temp.PathOf("sub/new.txt");
+        var changed = new TaskCompletionSource<(string, long)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        source.Changed += folder => changed.TrySetResult((folder, new FileInfo(path).Length));
 
-        temp.Write("sub/new.txt");
+        // Written in steps a moment apart, as an upload writes its chunks, for longer than the quiet time.
+        using (var stream = File.Create(path))
+            for (var i = 0; i < 8; i++)
+            {
+                Thread.Sleep(100);
+                stream.WriteByte(1);
+                stream.Flush();
+            }
 
         Assert.Equal(FileWatchState.Watching, source.State);
-        Assert.Equal("sub", await changed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(("sub", 8L), await changed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal(FileWatchState.Inactive, new FolderChangeSource(temp.PathOf("none")).State);
     }
 
