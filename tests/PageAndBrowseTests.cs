@@ -4,6 +4,7 @@ using TELTATRO.FilesContext.Blick;
 using TELTATRO.FilesContext.Blick.Components;
 using TELTATRO.FilesContext.Blick.Defaults;
 using TELTATRO.FilesContext.Blick.Pages;
+using TELTATRO.FilesContext.Core.Files;
 using TELTATRO.FilesContext.Core.Stores;
 using Microsoft.AspNetCore.Components;
 
@@ -99,6 +100,19 @@ public class PageAndBrowseTests : BlickContext
 
         bin.FindAll(".b3files-segment").Single(button => button.TextContent == "List").Click();
         Assert.Equal(3, bin.FindAll("tbody tr").Count);
+    }
+
+    [Fact]
+    public void A_Gif_thumb_that_the_store_serves_plays_muted_and_loops()
+    {
+        Services.AddSingleton<IFileQueries>(new FolderFileStore(Temp.Root, "store"));
+        var thumb = Render<FileThumb>(parameters => parameters
+            .Add(p => p.Entry, new FileEntry("clip.gif", FileKind.Gif, 3, DateTimeOffset.Now)));
+
+        var video = thumb.Find("video");
+        Assert.Equal("store/clip.gif", video.GetAttribute("src"));
+        Assert.True(video.HasAttribute("autoplay") && video.HasAttribute("loop"));
+        Assert.Equal("this.muted = true", video.GetAttribute("onloadstart"));
     }
 
     [Fact]

@@ -48,6 +48,39 @@ public class PreviewTests : BlickContext
         Assert.Empty(pane.FindAll(".b3files-preview-head button"));
     }
 
+    [Fact]
+    public void A_read_that_fails_after_another_file_is_picked_leaves_no_error_under_that_file()
+    {
+        Temp.Write("held.txt");
+        Temp.Write("next.txt", "next");
+        var store = new HeldRead(new FolderFileStore(Temp.Root), "held.txt");
+        Services.AddSingleton<IFileQueries>(store);
+
+        var pane = Render<FilePreviewPane>(parameters => parameters.Add(p => p.Entry, Entry("held.txt")));
+        pane.Render(parameters => parameters.Add(p => p.Entry, Entry("next.txt")));
+        pane.WaitForAssertion(() => Assert.Equal("next", pane.Find(".b3files-preview-text").TextContent));
+        var renders = pane.RenderCount;
+        store.Held.SetException(new IOException("gone"));
+
+        pane.WaitForState(() => pane.RenderCount > renders);
+        Assert.Empty(pane.FindAll(".b3files-callout"));
+    }
+
+    /// <summary>A store whose reads of one file wait until the test ends them.</summary>
+    private sealed class HeldRead(IFileQueries store, string heldPath) : IFileQueries
+    {
+        public readonly TaskCompletionSource<byte[]> Held = new();
+        public FileStoreState State => store.State;
+        public Task<FileListing> List(string relativeFolder, CancellationToken token = default) => store.List(relativeFolder, token);
+        public Task<IReadOnlyList<FileEntry>> ListRecursive(string relativeFolder, CancellationToken token = default) =>
+            store.ListRecursive(relativeFolder, token);
+        public Task<FileEntry?> Find(string relativePath, CancellationToken token = default) => store.Find(relativePath, token);
+        public Task<Stream> OpenRead(string relativePath, CancellationToken token = default) => store.OpenRead(relativePath, token);
+        public Task<byte[]> ReadBytes(string relativePath, CancellationToken token = default) =>
+            relativePath == heldPath ? Held.Task : store.ReadBytes(relativePath, token);
+        public string? URLFor(string relativePath) => store.URLFor(relativePath);
+    }
+
     /// <summary>A provider for one kind the browser cannot show.</summary>
     private sealed class StlAsText : IFilePreviewProvider
     {

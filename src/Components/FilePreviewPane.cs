@@ -61,6 +61,9 @@ public class FilePreviewPane: ComponentBase, IAsyncDisposable
 
     private async Task<FilePreview> PreviewOf(FileEntry entry)
     {
+        // Taken before the first await, so a read that fails after the user picked another file
+        // does not put its error under that file.
+        var loadNumber = _loadNumber;
         var kind = NativePreviewKind.Of(entry.RelativePath);
         // Image, video and PDF go straight to a URL when the store has one. Without a URL, video
         // and PDF skip to the providers.
@@ -76,12 +79,12 @@ public class FilePreviewPane: ComponentBase, IAsyncDisposable
         if (kind == FilePreviewKind.Image && entry.SizeBytes <= InlineImageMaxBytes)
         {
             try { return new FilePreview(FilePreviewKind.Image, await DataURLOf(entry), null); }
-            catch (Exception e) { _error = FileErrorText.For(e, $"The image could not be read. Try again, or check the folder is available."); }
+            catch (Exception e) { if (loadNumber == _loadNumber) _error = FileErrorText.For(e, $"The image could not be read. Try again, or check the folder is available."); }
         }
         else if (kind == FilePreviewKind.Text)
         {
             try { return new FilePreview(FilePreviewKind.Text, null, await ReadText(entry)); }
-            catch (Exception e) { _error = FileErrorText.For(e, $"The text could not be read. Try again, or check the folder is available."); }
+            catch (Exception e) { if (loadNumber == _loadNumber) _error = FileErrorText.For(e, $"The text could not be read. Try again, or check the folder is available."); }
         }
 
         // Providers are tried in the order they were registered, and the first non-null preview

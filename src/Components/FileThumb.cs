@@ -68,6 +68,11 @@ public class FileThumb: ComponentBase
             __builder.AddAttribute(16, "tabindex", "-1");
             __builder.AddAttribute(17, "aria-hidden", "true");
             __builder.AddAttribute(18, "draggable", "false");
+            __builder.AddAttribute(23, "autoplay");
+            __builder.AddAttribute(24, "loop");
+            // The muted attribute mutes only a parsed element, and a browser autoplays only a muted
+            // video before the user has touched the page, so the element is muted as it loads.
+            __builder.AddAttribute(25, "onloadstart", "this.muted = true");
             __builder.CloseElement();
         }
         else
