@@ -152,124 +152,124 @@ public class FilePreviewPane: ComponentBase, IAsyncDisposable
         if (_script is not null) await _script.DisposeAsync();
     }
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "section");
-        __builder.AddAttribute(1, "class", "b3files b3files-preview" + (Entry is null ? " is-empty" : ""));
-        __builder.AddAttribute(2, "aria-label", Entry is null ? "Preview" : $"Preview of {Entry.Name}");
+        builder.OpenElement(0, "section");
+        builder.AddAttribute(1, "class", "b3files b3files-preview" + (Entry is null ? " is-empty" : ""));
+        builder.AddAttribute(2, "aria-label", Entry is null ? "Preview" : $"Preview of {Entry.Name}");
         if (Entry is null)
         {
-            __builder.OpenComponent<FileEmptyState>(3);
-            __builder.AddComponentParameter(4, "Title", "No file selected");
-            __builder.AddAttribute(5, "ChildContent", (RenderFragment)(__content =>
-                __content.AddContent(6, "Select a file to preview it here.")));
-            __builder.CloseComponent();
+            builder.OpenComponent<FileEmptyState>(3);
+            builder.AddComponentParameter(4, "Title", "No file selected");
+            builder.AddAttribute(5, "ChildContent", (RenderFragment)(content =>
+                content.AddContent(6, "Select a file to preview it here.")));
+            builder.CloseComponent();
         }
         else
         {
             if (_preview is null)
             {
-                __builder.AddMarkupContent(7, "<p class=\"b3files-hint\">Loading the preview&hellip;</p>");
+                builder.AddMarkupContent(7, "<p class=\"b3files-hint\">Loading the preview&hellip;</p>");
             }
             else
             {
-                __builder.OpenElement(8, "div");
-                __builder.AddAttribute(9, "class", "b3files-preview-body"
+                builder.OpenElement(8, "div");
+                builder.AddAttribute(9, "class", "b3files-preview-body"
                     + (_preview.Kind is FilePreviewKind.Image or FilePreviewKind.Video ? " is-media" : ""));
                 switch (_preview.Kind)
                 {
                     case FilePreviewKind.Image:
-                        __builder.OpenElement(10, "img");
-                        __builder.AddAttribute(11, "class", "b3files-preview-image");
-                        __builder.AddAttribute(12, "src", _preview.URL);
-                        __builder.AddAttribute(13, "alt", Entry.Name);
-                        __builder.CloseElement();
+                        builder.OpenElement(10, "img");
+                        builder.AddAttribute(11, "class", "b3files-preview-image");
+                        builder.AddAttribute(12, "src", _preview.URL);
+                        builder.AddAttribute(13, "alt", Entry.Name);
+                        builder.CloseElement();
                         break;
                     case FilePreviewKind.Video:
-                        __builder.OpenElement(14, "video");
-                        __builder.AddAttribute(15, "class", "b3files-preview-video");
-                        __builder.AddAttribute(16, "src", _preview.URL);
-                        __builder.AddAttribute(17, "controls");
-                        __builder.AddAttribute(18, "preload", "metadata");
-                        __builder.AddAttribute(19, "aria-label", Entry.Name);
-                        __builder.CloseElement();
+                        builder.OpenElement(14, "video");
+                        builder.AddAttribute(15, "class", "b3files-preview-video");
+                        builder.AddAttribute(16, "src", _preview.URL);
+                        builder.AddAttribute(17, "controls");
+                        builder.AddAttribute(18, "preload", "metadata");
+                        builder.AddAttribute(19, "aria-label", Entry.Name);
+                        builder.CloseElement();
                         break;
                     case FilePreviewKind.Pdf:
-                        __builder.OpenElement(20, "iframe");
-                        __builder.AddAttribute(21, "class", "b3files-preview-frame");
-                        __builder.AddAttribute(22, "src", _preview.URL);
-                        __builder.AddAttribute(23, "title", $"Preview of {Entry.Name}");
-                        __builder.CloseElement();
+                        builder.OpenElement(20, "iframe");
+                        builder.AddAttribute(21, "class", "b3files-preview-frame");
+                        builder.AddAttribute(22, "src", _preview.URL);
+                        builder.AddAttribute(23, "title", $"Preview of {Entry.Name}");
+                        builder.CloseElement();
                         break;
                     case FilePreviewKind.Text:
-                        __builder.OpenElement(24, "pre");
-                        __builder.AddAttribute(25, "class", "b3files-preview-text");
-                        __builder.AddAttribute(26, "tabindex", "0");
-                        __builder.AddAttribute(27, "aria-label", $"Text of {Entry.Name}");
-                        __builder.AddContent(28, _preview.Text);
-                        __builder.CloseElement();
+                        builder.OpenElement(24, "pre");
+                        builder.AddAttribute(25, "class", "b3files-preview-text");
+                        builder.AddAttribute(26, "tabindex", "0");
+                        builder.AddAttribute(27, "aria-label", $"Text of {Entry.Name}");
+                        builder.AddContent(28, _preview.Text);
+                        builder.CloseElement();
                         // _isTruncated is set only by ReadText, so this hint appears only under a
                         // text preview.
                         if (_isTruncated)
                         {
-                            __builder.OpenElement(29, "p");
-                            __builder.AddAttribute(30, "class", "b3files-hint");
-                            __builder.AddContent(31, "Showing the first ");
-                            __builder.AddContent(32, FileSizeText.Of(TextPreviewMaxBytes));
-                            __builder.AddContent(33, ". Download the file to see all of it.");
-                            __builder.CloseElement();
+                            builder.OpenElement(29, "p");
+                            builder.AddAttribute(30, "class", "b3files-hint");
+                            builder.AddContent(31, "Showing the first ");
+                            builder.AddContent(32, FileSizeText.Of(TextPreviewMaxBytes));
+                            builder.AddContent(33, ". Download the file to see all of it.");
+                            builder.CloseElement();
                         }
                         break;
                     default:
-                        __builder.OpenElement(34, "div");
-                        __builder.AddAttribute(35, "class", "b3files-preview-card");
-                        __builder.AddMarkupContent(36, "<p>There is no preview for this kind of file.</p>");
+                        builder.OpenElement(34, "div");
+                        builder.AddAttribute(35, "class", "b3files-preview-card");
+                        builder.AddMarkupContent(36, "<p>There is no preview for this kind of file.</p>");
                         if (AllowDownload)
                         {
-                            __builder.AddMarkupContent(37, "<p>Download it to open it in its own application.</p>");
+                            builder.AddMarkupContent(37, "<p>Download it to open it in its own application.</p>");
                         }
-                        __builder.CloseElement();
+                        builder.CloseElement();
                         break;
                 }
-                __builder.CloseElement();
+                builder.CloseElement();
             }
-            __builder.OpenElement(38, "div");
-            __builder.AddAttribute(39, "class", "b3files-preview-head");
-            __builder.OpenElement(40, "h3");
-            __builder.AddAttribute(41, "class", "b3files-preview-title");
-            __builder.AddAttribute(42, "title", Entry.Name);
-            __builder.AddContent(43, Entry.Name);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(44, "\n            ");
-            __builder.OpenElement(45, "p");
-            __builder.AddAttribute(46, "class", "b3files-preview-meta");
-            __builder.AddContent(47, FileKindText.Of(Entry.Kind));
-            __builder.AddContent(48, " · ");
-            __builder.AddContent(49, FileSizeText.Of(Entry.SizeBytes));
-            __builder.AddContent(50, " · changed ");
-            __builder.AddContent(51, FileDateText.Of(Entry.DateModified));
-            __builder.CloseElement();
+            builder.OpenElement(38, "div");
+            builder.AddAttribute(39, "class", "b3files-preview-head");
+            builder.OpenElement(40, "h3");
+            builder.AddAttribute(41, "class", "b3files-preview-title");
+            builder.AddAttribute(42, "title", Entry.Name);
+            builder.AddContent(43, Entry.Name);
+            builder.CloseElement();
+            builder.AddMarkupContent(44, "\n            ");
+            builder.OpenElement(45, "p");
+            builder.AddAttribute(46, "class", "b3files-preview-meta");
+            builder.AddContent(47, FileKindText.Of(Entry.Kind));
+            builder.AddContent(48, " · ");
+            builder.AddContent(49, FileSizeText.Of(Entry.SizeBytes));
+            builder.AddContent(50, " · changed ");
+            builder.AddContent(51, FileDateText.Of(Entry.DateModified));
+            builder.CloseElement();
             if (AllowDownload)
             {
-                __builder.OpenElement(52, "button");
-                __builder.AddAttribute(53, "type", "button");
-                __builder.AddAttribute(54, "class", "b3files-button");
-                __builder.AddAttribute(55, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Download));
-                __builder.AddContent(56, "Download");
-                __builder.CloseElement();
+                builder.OpenElement(52, "button");
+                builder.AddAttribute(53, "type", "button");
+                builder.AddAttribute(54, "class", "b3files-button");
+                builder.AddAttribute(55, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Download));
+                builder.AddContent(56, "Download");
+                builder.CloseElement();
             }
-            __builder.CloseElement();
+            builder.CloseElement();
             // The error sits below the head, so it shows alongside whichever preview the fallback
             // produced.
             if (_error is not null)
             {
-                __builder.OpenElement(57, "p");
-                __builder.AddAttribute(58, "class", "b3files-callout");
-                __builder.AddAttribute(59, "role", "alert");
-                __builder.AddContent(60, _error);
-                __builder.CloseElement();
+                builder.OpenElement(57, "p");
+                builder.AddAttribute(58, "class", "b3files-callout");
+                builder.AddAttribute(59, "role", "alert");
+                builder.AddContent(60, _error);
+                builder.CloseElement();
             }
         }
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 }

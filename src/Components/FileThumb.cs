@@ -36,53 +36,53 @@ public class FileThumb: ComponentBase
             : null;
     }
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "b3files-thumb");
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "b3files-thumb");
         if (_url is not null && Entry.Kind == FileKind.Image)
         {
-            __builder.OpenElement(2, "img");
-            __builder.AddAttribute(3, "src", _url);
-            __builder.AddAttribute(4, "loading", "lazy");
-            __builder.AddAttribute(5, "decoding", "async");
+            builder.OpenElement(2, "img");
+            builder.AddAttribute(3, "src", _url);
+            builder.AddAttribute(4, "loading", "lazy");
+            builder.AddAttribute(5, "decoding", "async");
             // The alt text is empty because the tile's name already labels the file.
-            __builder.AddAttribute(6, "alt");
-            __builder.AddAttribute(7, "draggable", "false");
+            builder.AddAttribute(6, "alt");
+            builder.AddAttribute(7, "draggable", "false");
             // On a failed load, the thumb gets the is-failed class. The "Image" span below is
             // always rendered, and styles can use that class to show it instead.
-            __builder.AddAttribute(8, "onerror", "this.parentElement.classList.add('is-failed')");
-            __builder.CloseElement();
-            __builder.AddMarkupContent(9, "\n        ");
-            __builder.AddMarkupContent(10, "<span class=\"b3files-thumb-icon b3files-thumb-failed\" aria-hidden=\"true\">Image</span>");
+            builder.AddAttribute(8, "onerror", "this.parentElement.classList.add('is-failed')");
+            builder.CloseElement();
+            builder.AddMarkupContent(9, "\n        ");
+            builder.AddMarkupContent(10, "<span class=\"b3files-thumb-icon b3files-thumb-failed\" aria-hidden=\"true\">Image</span>");
         }
         else if (_url is not null && Entry.Kind == FileKind.Gif)
         {
             // A Gif plays as a muted, silent video. It is hidden from assistive tech and kept out
             // of the Tab order because it is decoration.
-            __builder.OpenElement(11, "video");
-            __builder.AddAttribute(12, "src", _url);
-            __builder.AddAttribute(13, "muted");
-            __builder.AddAttribute(14, "preload", "metadata");
-            __builder.AddAttribute(15, "playsinline");
-            __builder.AddAttribute(16, "tabindex", "-1");
-            __builder.AddAttribute(17, "aria-hidden", "true");
-            __builder.AddAttribute(18, "draggable", "false");
-            __builder.AddAttribute(23, "autoplay");
-            __builder.AddAttribute(24, "loop");
+            builder.OpenElement(11, "video");
+            builder.AddAttribute(12, "src", _url);
+            builder.AddAttribute(13, "muted");
+            builder.AddAttribute(14, "preload", "metadata");
+            builder.AddAttribute(15, "playsinline");
+            builder.AddAttribute(16, "tabindex", "-1");
+            builder.AddAttribute(17, "aria-hidden", "true");
+            builder.AddAttribute(18, "draggable", "false");
+            builder.AddAttribute(23, "autoplay");
+            builder.AddAttribute(24, "loop");
             // The muted attribute mutes only a parsed element, and a browser autoplays only a muted
             // video before the user has touched the page, so the element is muted as it loads.
-            __builder.AddAttribute(25, "onloadstart", "this.muted = true");
-            __builder.CloseElement();
+            builder.AddAttribute(25, "onloadstart", "this.muted = true");
+            builder.CloseElement();
         }
         else
         {
-            __builder.OpenElement(19, "span");
-            __builder.AddAttribute(20, "class", "b3files-thumb-icon is-" + KindClass);
-            __builder.AddAttribute(21, "aria-hidden", "true");
-            __builder.AddContent(22, FileKindText.Of(Entry.Kind));
-            __builder.CloseElement();
+            builder.OpenElement(19, "span");
+            builder.AddAttribute(20, "class", "b3files-thumb-icon is-" + KindClass);
+            builder.AddAttribute(21, "aria-hidden", "true");
+            builder.AddContent(22, FileKindText.Of(Entry.Kind));
+            builder.CloseElement();
         }
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 }

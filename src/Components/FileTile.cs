@@ -53,78 +53,78 @@ public class FileTile: ComponentBase
     private Task KeyDown(KeyboardEventArgs e) =>
         e.Key == "Enter" && !e.Repeat ? OnOpen.InvokeAsync() : Task.CompletedTask;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "li");
-        __builder.AddAttribute(1, "class", WrapClass);
-        __builder.AddAttribute(2, "data-path", Entry.RelativePath);
-        __builder.AddAttribute(3, "data-drag-item", DragItemID);
-        __builder.AddAttribute(4, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this, ContextMenu));
-        __builder.AddEventPreventDefaultAttribute(5, "oncontextmenu", HasMenu);
-        __builder.OpenElement(6, "button");
-        __builder.AddAttribute(7, "type", "button");
-        __builder.AddAttribute(8, "class", "b3files-tile");
-        __builder.AddAttribute(9, "aria-pressed", IsSelected ? "true" : "false");
+        builder.OpenElement(0, "li");
+        builder.AddAttribute(1, "class", WrapClass);
+        builder.AddAttribute(2, "data-path", Entry.RelativePath);
+        builder.AddAttribute(3, "data-drag-item", DragItemID);
+        builder.AddAttribute(4, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this, ContextMenu));
+        builder.AddEventPreventDefaultAttribute(5, "oncontextmenu", HasMenu);
+        builder.OpenElement(6, "button");
+        builder.AddAttribute(7, "type", "button");
+        builder.AddAttribute(8, "class", "b3files-tile");
+        builder.AddAttribute(9, "aria-pressed", IsSelected ? "true" : "false");
         // aria-disabled, unlike disabled, keeps the tile focusable and its reason readable. Clicks
         // still reach OnClick, so the parent must check DisabledReason.
-        __builder.AddAttribute(10, "aria-disabled", DisabledReason is null ? null : "true");
-        __builder.AddAttribute(11, "title", DisabledReason);
-        __builder.AddAttribute(12, "aria-label", Entry.Name);
-        __builder.AddAttribute(13, "aria-describedby", DetailsID);
-        __builder.AddAttribute(14, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnClick));
-        __builder.AddAttribute(15, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnOpen));
-        __builder.AddAttribute(16, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, KeyDown));
-        __builder.OpenComponent<FileThumb>(17);
-        __builder.AddComponentParameter(18, "Entry", Entry);
-        __builder.CloseComponent();
-        __builder.AddMarkupContent(19, "\n        ");
-        __builder.OpenElement(20, "span");
-        __builder.AddAttribute(21, "class", "b3files-tile-name");
+        builder.AddAttribute(10, "aria-disabled", DisabledReason is null ? null : "true");
+        builder.AddAttribute(11, "title", DisabledReason);
+        builder.AddAttribute(12, "aria-label", Entry.Name);
+        builder.AddAttribute(13, "aria-describedby", DetailsID);
+        builder.AddAttribute(14, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnClick));
+        builder.AddAttribute(15, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnOpen));
+        builder.AddAttribute(16, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, KeyDown));
+        builder.OpenComponent<FileThumb>(17);
+        builder.AddComponentParameter(18, "Entry", Entry);
+        builder.CloseComponent();
+        builder.AddMarkupContent(19, "\n        ");
+        builder.OpenElement(20, "span");
+        builder.AddAttribute(21, "class", "b3files-tile-name");
         // A disabled tile shows its reason as the button's tooltip. The name's own tooltip is
         // dropped then, so only one appears.
-        __builder.AddAttribute(22, "title", DisabledReason is null ? Entry.Name : null);
-        __builder.AddContent(23, Entry.Name);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(24, "\n        ");
-        __builder.OpenElement(25, "span");
-        __builder.AddAttribute(26, "class", "b3files-tile-meta");
+        builder.AddAttribute(22, "title", DisabledReason is null ? Entry.Name : null);
+        builder.AddContent(23, Entry.Name);
+        builder.CloseElement();
+        builder.AddMarkupContent(24, "\n        ");
+        builder.OpenElement(25, "span");
+        builder.AddAttribute(26, "class", "b3files-tile-meta");
         // Hidden from screen readers because the details text below already states the size.
-        __builder.AddAttribute(27, "aria-hidden", "true");
-        __builder.AddContent(28, FileSizeText.Of(Entry.SizeBytes));
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(29, "\n    ");
+        builder.AddAttribute(27, "aria-hidden", "true");
+        builder.AddContent(28, FileSizeText.Of(Entry.SizeBytes));
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(29, "\n    ");
         // The kind, size, date and any disabled reason are read out through aria-describedby. The
         // span sits outside the button, next to the visible content.
-        __builder.OpenElement(30, "span");
-        __builder.AddAttribute(31, "id", DetailsID);
-        __builder.AddAttribute(32, "class", "b3files-visually-hidden");
-        __builder.AddContent(33, DetailsText);
-        __builder.CloseElement();
+        builder.OpenElement(30, "span");
+        builder.AddAttribute(31, "id", DetailsID);
+        builder.AddAttribute(32, "class", "b3files-visually-hidden");
+        builder.AddContent(33, DetailsText);
+        builder.CloseElement();
         if (ShowCheckbox)
         {
-            __builder.OpenElement(34, "input");
-            __builder.AddAttribute(35, "type", "checkbox");
-            __builder.AddAttribute(36, "class", "b3files-tile-check");
-            __builder.AddAttribute(37, "aria-label", $"Select {Entry.Name}");
+            builder.OpenElement(34, "input");
+            builder.AddAttribute(35, "type", "checkbox");
+            builder.AddAttribute(36, "class", "b3files-tile-check");
+            builder.AddAttribute(37, "aria-label", $"Select {Entry.Name}");
             // The checkbox does not track itself. OnToggle gets no value, so the parent must flip
             // the selection and pass IsSelected back.
-            __builder.AddAttribute(38, "checked", IsSelected);
+            builder.AddAttribute(38, "checked", IsSelected);
             // Here the real disabled attribute is used, so a disabled file cannot be ticked at
             // all.
-            __builder.AddAttribute(39, "disabled", DisabledReason is not null);
-            __builder.AddAttribute(40, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnToggle));
-            __builder.CloseElement();
+            builder.AddAttribute(39, "disabled", DisabledReason is not null);
+            builder.AddAttribute(40, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnToggle));
+            builder.CloseElement();
         }
         if (Badge is not null)
         {
-            __builder.OpenElement(41, "div");
-            __builder.AddAttribute(42, "class", "b3files-tile-badge");
-            __builder.AddContent(43, Badge(Entry));
-            __builder.CloseElement();
+            builder.OpenElement(41, "div");
+            builder.AddAttribute(42, "class", "b3files-tile-badge");
+            builder.AddContent(43, Badge(Entry));
+            builder.CloseElement();
         }
         // The menu is kept outside the button, since controls may not be nested inside a button.
-        __builder.AddContent(44, Menu);
-        __builder.CloseElement();
+        builder.AddContent(44, Menu);
+        builder.CloseElement();
     }
 }

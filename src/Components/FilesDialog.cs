@@ -70,49 +70,49 @@ public class FilesDialog: ComponentBase, IAsyncDisposable
         await _script.DisposeAsync();
     }
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "b3files b3files-backdrop");
-        __builder.OpenElement(2, "div");
-        __builder.AddAttribute(3, "class", "b3files-dialog" + (IsWide ? " is-wide" : ""));
-        __builder.AddAttribute(4, "role", IsAlert ? "alertdialog" : "dialog");
-        __builder.AddAttribute(5, "aria-modal", "true");
-        __builder.AddAttribute(6, "aria-labelledby", TitleID);
-        __builder.AddAttribute(7, "aria-describedby", DescribedBy);
-        __builder.AddAttribute(8, "tabindex", "-1");
-        __builder.AddAttribute(9, "onkeydown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKeyDown));
-        __builder.AddElementReferenceCapture(10, (ElementReference __value) => _card = __value);
-        __builder.OpenElement(11, "div");
-        __builder.AddAttribute(12, "class", "b3files-dialog-head");
-        __builder.OpenElement(13, "h2");
-        __builder.AddAttribute(14, "id", TitleID);
-        __builder.AddAttribute(15, "class", "b3files-dialog-title");
-        __builder.AddContent(16, Title);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(17, "\n            ");
-        __builder.OpenElement(18, "button");
-        __builder.AddAttribute(19, "type", "button");
-        __builder.AddAttribute(20, "class", "b3files-icon-button");
-        __builder.AddAttribute(21, "aria-label", "Close");
-        __builder.AddAttribute(22, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>(this, Close));
-        __builder.AddContent(23, "×");
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(24, "\n        ");
-        __builder.OpenElement(25, "div");
-        __builder.AddAttribute(26, "class", "b3files-dialog-body");
-        __builder.AddAttribute(27, "id", BodyID);
-        __builder.AddContent(28, ChildContent);
-        __builder.CloseElement();
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "b3files b3files-backdrop");
+        builder.OpenElement(2, "div");
+        builder.AddAttribute(3, "class", "b3files-dialog" + (IsWide ? " is-wide" : ""));
+        builder.AddAttribute(4, "role", IsAlert ? "alertdialog" : "dialog");
+        builder.AddAttribute(5, "aria-modal", "true");
+        builder.AddAttribute(6, "aria-labelledby", TitleID);
+        builder.AddAttribute(7, "aria-describedby", DescribedBy);
+        builder.AddAttribute(8, "tabindex", "-1");
+        builder.AddAttribute(9, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKeyDown));
+        builder.AddElementReferenceCapture(10, reference => _card = reference);
+        builder.OpenElement(11, "div");
+        builder.AddAttribute(12, "class", "b3files-dialog-head");
+        builder.OpenElement(13, "h2");
+        builder.AddAttribute(14, "id", TitleID);
+        builder.AddAttribute(15, "class", "b3files-dialog-title");
+        builder.AddContent(16, Title);
+        builder.CloseElement();
+        builder.AddMarkupContent(17, "\n            ");
+        builder.OpenElement(18, "button");
+        builder.AddAttribute(19, "type", "button");
+        builder.AddAttribute(20, "class", "b3files-icon-button");
+        builder.AddAttribute(21, "aria-label", "Close");
+        builder.AddAttribute(22, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Close));
+        builder.AddContent(23, "×");
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(24, "\n        ");
+        builder.OpenElement(25, "div");
+        builder.AddAttribute(26, "class", "b3files-dialog-body");
+        builder.AddAttribute(27, "id", BodyID);
+        builder.AddContent(28, ChildContent);
+        builder.CloseElement();
         if (Footer != null)
         {
-            __builder.OpenElement(29, "div");
-            __builder.AddAttribute(30, "class", "b3files-dialog-foot");
-            __builder.AddContent(31, Footer);
-            __builder.CloseElement();
+            builder.OpenElement(29, "div");
+            builder.AddAttribute(30, "class", "b3files-dialog-foot");
+            builder.AddContent(31, Footer);
+            builder.CloseElement();
         }
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 }
