@@ -304,10 +304,10 @@ public class FileDropzone : ComponentBase, IDisposable
         DateTime now = DateTime.UtcNow;
 
         // The finished figure always shows
-        bool isNearingEnd = reported.Fraction == 1;
+        bool isFinished = reported.Fraction == 1;
         // With the 100 ms interval, reports 40 and 90 ms after the last render are skipped and one
         // at 130 ms renders; the report at Fraction 1 renders regardless.
-        if ((now - _lastProgressRender).TotalMilliseconds < ProgressRenderIntervalMilliseconds && !isNearingEnd)
+        if ((now - _lastProgressRender).TotalMilliseconds < ProgressRenderIntervalMilliseconds && !isFinished)
             return;
 
         _lastProgressRender = now;

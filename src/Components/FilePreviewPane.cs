@@ -69,8 +69,8 @@ public class FilePreviewPane: ComponentBase, IAsyncDisposable
         // and PDF skip to the providers.
         if (kind is FilePreviewKind.Image or FilePreviewKind.Video or FilePreviewKind.Pdf)
         {
-            var content = Queries.URLFor(entry.RelativePath);
-            if (content is not null) return new FilePreview(kind.Value, content, null);
+            var url = Queries.URLFor(entry.RelativePath);
+            if (url is not null) return new FilePreview(kind.Value, url, null);
         }
 
         // Without a URL, an image is embedded as base64, which is about 4/3 of its size. At the 5
@@ -105,9 +105,9 @@ public class FilePreviewPane: ComponentBase, IAsyncDisposable
 
     private async Task<string> DataURLOf(FileEntry entry)
     {
-        var ct = FileContentType.Of(entry.RelativePath);
+        var contentType = FileContentType.Of(entry.RelativePath);
         var bytes = await Queries.ReadBytes(entry.RelativePath);
-        return $"data:{ct};base64,{Convert.ToBase64String(bytes)}";
+        return $"data:{contentType};base64,{Convert.ToBase64String(bytes)}";
     }
 
     private async Task<string> ReadText(FileEntry entry)

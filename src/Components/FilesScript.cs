@@ -13,7 +13,7 @@ public sealed class FilesScript(IJSRuntime js) : IAsyncDisposable
     public const string ModulePath = "./_content/TELTATRO.FilesContext.Blick/b3files.js";
 
     /// <summary>Imported at most once per circuit and then reused.</summary>
-    private Task<IJSObjectReference?>? module;
+    private Task<IJSObjectReference?>? _module;
 
     /// <summary>Calls a function in the script, returning false when it couldn't be reached.</summary>
     public async Task<bool> Invoke(string identifier, params object[] arguments)
@@ -78,7 +78,7 @@ public sealed class FilesScript(IJSRuntime js) : IAsyncDisposable
     }
 
     /// <summary>The shared, lazily-started import.</summary>
-    private Task<IJSObjectReference?> Module() => module ??= Import();
+    private Task<IJSObjectReference?> Module() => _module ??= Import();
 
     /// <summary>
     /// Only these two exceptions become null. Any other leaves the stored task faulted, so each
@@ -107,13 +107,13 @@ public sealed class FilesScript(IJSRuntime js) : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         // Null means no import was ever started, so there is nothing to release.
-        if (module is null)
+        if (_module is null)
             return;
 
         try
         {
             // This awaits the same shared task callers used, and a failed import yields null here.
-            var script = await module;
+            var script = await _module;
             if (script is not null)
                 await script.DisposeAsync();
         }

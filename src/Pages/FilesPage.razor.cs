@@ -153,8 +153,8 @@ public class FilesPage : ComponentBase {
             var current = _currentFolder is null ? root : RelativePath.Normalize(_currentFolder);
             // For example, root "a" with current "a/b" gives crumbs for "a" and "a/b", while
             // current "x" falls back to "a".
-            var breadcrumbRoot = RelativePath.IsUnder(current, root) ? current : root;
-            var parts = RelativePath.Segments(breadcrumbRoot);
+            var shownFolder = RelativePath.IsUnder(current, root) ? current : root;
+            var parts = RelativePath.Segments(shownFolder);
 
             // The relative "files" href resolves against the app's base address. The root is
             // current only when there are no segments.
