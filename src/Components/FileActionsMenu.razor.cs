@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using TELTATRO.FilesContext.Core.Files;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -35,7 +36,7 @@ public class FileActionsMenu : ComponentBase, IAsyncDisposable
     private int _lastOpenRequest;
 
     [Parameter, EditorRequired]
-    public TELTATRO.FilesContext.Core.Files.FileEntry Entry { get; set; } = default!;
+    public FileEntry Entry { get; set; } = default!;
 
     /// <summary>
     /// Les actions exposées par le consommateur ; seules celles visibles dans le
@@ -52,7 +53,7 @@ public class FileActionsMenu : ComponentBase, IAsyncDisposable
     /// Les fichiers visés, servis avec l'entrée aux prédicats des actions.
     /// </summary>
     [Parameter]
-    public Func<IReadOnlyList<TELTATRO.FilesContext.Core.Files.FileEntry>> Targets { get; set; } = () => [];
+    public Func<IReadOnlyList<FileEntry>> Targets { get; set; } = () => [];
 
     [Parameter]
     public bool AllowDownload { get; set; }

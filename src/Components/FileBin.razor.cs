@@ -1194,10 +1194,7 @@ public class FileBin : ComponentBase, IAsyncDisposable
     private void SortChanged(ChangeEventArgs e)
     {
         // An unknown or missing value falls back to sorting by name.
-        _sort = Enum.TryParse(
-            typeof(FileBinSort),
-            e.Value?.ToString(),
-            out var sort) ? (FileBinSort) sort : FileBinSort.Name;
+        _sort = Enum.TryParse<FileBinSort>(e.Value?.ToString(), out var sort) ? sort : FileBinSort.Name;
     }
 
     private bool IsSelected(FileEntry entry) =>
@@ -1212,13 +1209,12 @@ public class FileBin : ComponentBase, IAsyncDisposable
         // A file that cannot be picked takes no clicks.
         if (UnpickableReason(entry) != null) return Task.CompletedTask;
 
-        var path = entry.RelativePath;
         // With multiselect on, picking always toggles, and browsing toggles only with Ctrl or Cmd
         // held. A plain click otherwise replaces the whole selection with this one file.
         if (MultiSelect && (PickMode || e.CtrlKey || e.MetaKey)) return Toggle(entry);
         // In single pick mode, clicking the picked file again unpicks it.
         if (PickMode && IsSelected(entry)) return RaiseSelection(Array.Empty<string>());
-        return RaiseSelection(new[] { path });
+        return RaiseSelection(new[] { entry.RelativePath });
     }
 
     /// <summary>
@@ -1499,18 +1495,18 @@ public class FileBin : ComponentBase, IAsyncDisposable
             // A private file the size of the zip, deleted when it is closed,
             // rather than the whole zip in memory: the download is read as a
             // stream off it.
-            var path = System.IO.Path.Combine(
-                System.IO.Path.GetTempPath(),
+            var path = Path.Combine(
+                Path.GetTempPath(),
                 $"b3files-{Guid.NewGuid():N}.zip");
             // CreateNew with a fresh Guid in the name fails rather than open an existing file.
             // FileShare.None keeps other processes out, and DeleteOnClose removes the file when it
             // is disposed below.
-            zipFile = new System.IO.FileStream(path,
-                System.IO.FileMode.CreateNew,
-                System.IO.FileAccess.ReadWrite,
-                System.IO.FileShare.None,
+            zipFile = new FileStream(path,
+                FileMode.CreateNew,
+                FileAccess.ReadWrite,
+                FileShare.None,
                 ZipBufferBytes,
-                System.IO.FileOptions.DeleteOnClose | System.IO.FileOptions.Asynchronous);
+                FileOptions.DeleteOnClose | FileOptions.Asynchronous);
 
             var progress = new CallbackProgress<FileTransferProgress>(
                 reported => ShowZipProgress(reported));

@@ -79,12 +79,12 @@ public class FilePreviewPane: ComponentBase, IAsyncDisposable
         if (kind == FilePreviewKind.Image && entry.SizeBytes <= InlineImageMaxBytes)
         {
             try { return new FilePreview(FilePreviewKind.Image, await DataURLOf(entry), null); }
-            catch (Exception e) { if (loadNumber == _loadNumber) _error = FileErrorText.For(e, $"The image could not be read. Try again, or check the folder is available."); }
+            catch (Exception e) { if (loadNumber == _loadNumber) _error = FileErrorText.For(e, "The image could not be read. Try again, or check the folder is available."); }
         }
         else if (kind == FilePreviewKind.Text)
         {
             try { return new FilePreview(FilePreviewKind.Text, null, await ReadText(entry)); }
-            catch (Exception e) { if (loadNumber == _loadNumber) _error = FileErrorText.For(e, $"The text could not be read. Try again, or check the folder is available."); }
+            catch (Exception e) { if (loadNumber == _loadNumber) _error = FileErrorText.For(e, "The text could not be read. Try again, or check the folder is available."); }
         }
 
         // Providers are tried in the order they were registered, and the first non-null preview
@@ -139,9 +139,7 @@ public class FilePreviewPane: ComponentBase, IAsyncDisposable
             // The script is created on the first download, reused after that, and released in
             // DisposeAsync.
             var script = _script ??= new FilesScript(JS);
-            var fileName = Entry.Name;
-            var content = await Queries.OpenRead(Entry.RelativePath);
-            await script.Download(fileName, content);
+            await script.Download(Entry.Name, await Queries.OpenRead(Entry.RelativePath));
         }
         catch (Exception e) { _error = FileErrorText.For(e, $"{Entry.Name} could not be downloaded. Try again, or check the folder is available."); }
     }

@@ -29,7 +29,7 @@ public class FileThumb: ComponentBase
         var urlFor = (Entry.RelativePath, Entry.DateModified);
         // On the first run _urlFor is null, which never equals a value, so the URL is always
         // looked up once.
-        if (_urlFor is var current && current == urlFor) return;
+        if (_urlFor == urlFor) return;
         _urlFor = urlFor;
         _url = Entry.Kind is FileKind.Image or FileKind.Gif
             ? Queries.URLFor(Entry.RelativePath)
