@@ -309,7 +309,7 @@ public class FileBin : ComponentBase, IAsyncDisposable
 
     /// <summary>The largest file accepted through the page.</summary>
     [Parameter]
-    public long MaxUploadBytes { get; set; } = 1L * 1024 * 1024 * 1024;
+    public long MaxUploadBytes { get; set; } = FileDropzone.DefaultMaxFileBytes;
 
     [Parameter]
     public bool AllowDelete
