@@ -20,8 +20,8 @@ public class FileActionsMenu : ComponentBase, IAsyncDisposable
     private IJSRuntime JS { get; set; } = default!;
 
     /// <summary>
-    /// Clés DOM internes. La chaîne aléatoire reste constante pour cette instance :
-    /// elle relie le libellé et le motif d'indisponibilité.
+    /// Internal DOM ids. The random part stays the same for this instance: it ties a disabled
+    /// item to the text of its reason.
     /// </summary>
     private readonly string _id = $"b3files-menu-{Guid.NewGuid():N}";
 
@@ -39,18 +39,18 @@ public class FileActionsMenu : ComponentBase, IAsyncDisposable
     public FileEntry Entry { get; set; } = default!;
 
     /// <summary>
-    /// Les actions exposées par le consommateur ; seules celles visibles dans le
-    /// contexte courant sont listées.
+    /// The caller's actions; only those visible in the current context are
+    /// listed.
     /// </summary>
     [Parameter]
     public IReadOnlyList<FileTileAction> Actions { get; set; } = [];
 
-    /// <summary>Nombre de fichiers visés, repris dans les libellés. Défaut : 1.</summary>
+    /// <summary>How many files the actions act on, repeated in the labels. 1 by default.</summary>
     [Parameter]
     public int TargetCount { get; set; } = 1;
 
     /// <summary>
-    /// Les fichiers visés, servis avec l'entrée aux prédicats des actions.
+    /// The files acted on, handed with the entry to the actions' predicates.
     /// </summary>
     [Parameter]
     public Func<IReadOnlyList<FileEntry>> Targets { get; set; } = () => [];
@@ -68,14 +68,14 @@ public class FileActionsMenu : ComponentBase, IAsyncDisposable
     public EventCallback OnDelete { get; set; }
 
     /// <summary>
-    /// Invoqué avec l'action du consommateur choisie dans le menu.
+    /// Raised with the caller's action chosen in the menu.
     /// </summary>
     [Parameter]
     public EventCallback<FileTileAction> OnAction { get; set; }
 
     /// <summary>
-    /// Chemin déclaratif de <see cref="Open"/> : chaque nouvelle valeur non nulle ouvre
-    /// le menu et y place le focus.
+    /// The declarative way to <see cref="Open"/>: each new non-zero value opens
+    /// the menu and puts focus in it.
     /// </summary>
     [Parameter]
     public int OpenRequest { get; set; }
@@ -94,7 +94,7 @@ public class FileActionsMenu : ComponentBase, IAsyncDisposable
     private string LabelOf(FileTileAction action, FileTileActionContext context)
     {
         var label = action.LabelIn(context);
-        if (label is not null) return label; // l'action décide elle-même
+        if (label is not null) return label; // the action decides for itself
         // A label the action supplies wins; otherwise single-file actions and counts of one or
         // less keep the bare label, and only larger counts get the suffix, e.g. 3 gives "Rename (3
         // files)".
@@ -132,7 +132,7 @@ public class FileActionsMenu : ComponentBase, IAsyncDisposable
         var context = new FileTileActionContext(Entry, Targets());
         var reasonIndex = 0;
 
-        // Voile de fermeture : un clic ou un clic droit en dehors ferme le menu.
+        // Dismissing veil: a click or a right click outside closes the menu.
         builder.OpenElement(9, "div");
         builder.AddAttribute(10, "class", "b3files-menu-dismiss");
         builder.AddAttribute(11, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Close));
@@ -176,7 +176,7 @@ public class FileActionsMenu : ComponentBase, IAsyncDisposable
             }
             else
             {
-                // Indisponible : reste focalisable et annonce son motif.
+                // Unavailable: stays focusable and announces its reason.
                 builder.OpenElement(30, "li");
                 builder.AddAttribute(31, "role", "none");
                 // A disabled item stays a button with no click handler, so it can be focused and
@@ -253,20 +253,20 @@ public class FileActionsMenu : ComponentBase, IAsyncDisposable
         _focusFirst = true;
     }
 
-    /// <summary>Ouverture depuis le composant parent ; le premier élément reprend le focus au rendu.</summary>
+    /// <summary>Opening from the parent component; the first item takes focus on render.</summary>
     public void Open()
     {
         _isOpen = true;
         _focusFirst = true;
-        // L'ouverture programmatique impose le re-render explicite.
+        // A programmatic open needs the explicit re-render.
         StateHasChanged();
     }
 
     /// <inheritdoc />
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        // Une seule fois par ouverture : les re-rendus suivants ne doivent pas
-        // reprendre un focus placé ailleurs.
+        // Once per opening: the re-renders that follow must not take back
+        // focus placed elsewhere.
         if (!_focusFirst || !_isOpen)
         {
             return;
@@ -276,12 +276,12 @@ public class FileActionsMenu : ComponentBase, IAsyncDisposable
         // The script wrapper is created on first use and shared with the key handler; DisposeAsync
         // releases it only if it exists.
         _script ??= new FilesScript(JS);
-        // Le menu ancré sous son bouton.
+        // The menu anchored under its button.
         await _script.Invoke("placeMenu", _menu);
-        // Les touches de navigation restent à l'élément-menu.
+        // The navigation keys stay with the menu element.
         await _script.Invoke("keepKeysInside", _menu, new[] { "ArrowDown", "ArrowUp", "Home", "End" });
-        // Le premier item prend le focus : un menu qui s'ouvre sans lui n'est
-        // navigable qu'au pointeur.
+        // The first item takes focus: a menu that opens without it can be
+        // navigated with the pointer only.
         await _script.Invoke("focusMenuItem", _menu, 0);
     }
 
